@@ -115,7 +115,7 @@ public sealed partial class MainForm
         RestoreSelection(_lvFolders, _folderItems, captured);
         _lvFolders.Invalidate();
         _emptyHint.Visible = _folderItems.Count == 0;
-        if (_emptyHint.Visible)
+        if (_folderItems.Count == 0)
         {
             if (f.Length > 0 && _folderMaster.Count > 0)
                 _emptyHint.Text = Loc.F("hint_filter", f);
@@ -635,7 +635,7 @@ public sealed partial class MainForm
         ScanNode cur = root;
         string rest = path.Substring(root.Name.Length).TrimStart('\\', '/');
         if (rest.Length == 0) return cur;
-        foreach (string seg in rest.Split('\\', StringSplitOptions.RemoveEmptyEntries))
+        foreach (string seg in rest.Split(['\\', '/'], StringSplitOptions.RemoveEmptyEntries))
         {
             ScanNode? child = cur.Children?.FirstOrDefault(c => string.Equals(c.Name, seg, StringComparison.OrdinalIgnoreCase));
             if (child == null) return null;

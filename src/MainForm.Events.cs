@@ -121,6 +121,8 @@ public sealed partial class MainForm
         BuildCrumbs();
         UpdateSummary();
         RebuildViews();
+        // The files list header is written in the language it was built in, so it is built again.
+        LvExt_SelectedIndexChanged(null, EventArgs.Empty);
         _pie.Invalidate();
         if (!_scanning)
             _lblStatus.Text = _scans.Count == 0 ? Loc.T("status_pick") : Loc.T("status_ready");

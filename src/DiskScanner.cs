@@ -103,6 +103,7 @@ public static class DiskScanner
         state.Folders++;
 
         // Сначала файлы прямо в этой папке.
+        bool skipped = false;
         try
         {
             foreach (var fi in dir.EnumerateFiles())
@@ -149,9 +150,10 @@ public static class DiskScanner
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {
-            // A folder can be noted twice, once for files and once for subfolders, so Skipped
-            // counts failures, not distinct folders.
+            // A folder is noted once, even when both its files and its subfolders fail to list, so
+            // Skipped counts distinct folders.
             NoteSkipped(state, dir.FullName);
+            skipped = true;
         }
 
         // Затем подпапки — рекурсивно, без ограничения глубины.
@@ -182,7 +184,7 @@ public static class DiskScanner
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {
-            NoteSkipped(state, dir.FullName);
+            if (!skipped) NoteSkipped(state, dir.FullName);
         }
 
         // Сортируем: папки вверху, затем крупные элементы вверху списка.

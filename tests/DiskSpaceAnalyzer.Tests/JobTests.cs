@@ -14,7 +14,7 @@ public class JobTests
         Assert.NotEmpty(drives);
         Assert.All(drives.Cast<TreeNode>(), n => Assert.True(n.Tag is DriveInfo { DriveType: DriveType.Fixed, IsReady: true }));
         Assert.Equal(Loc.T("hint_start"), app.Get<Label>("_emptyHint").Text);
-        Assert.Equal(Loc.F("summary_nodata"), app.Get<LinkLabel>("_lblScanSummary").Text);
+        Assert.Equal(Loc.T("summary_nodata"), app.Get<LinkLabel>("_lblScanSummary").Text);
         Assert.StartsWith("Drive /   Total: ", app.Get<Label>("_lblDriveSummary").Text);
         Assert.Equal(Loc.T("status_pick"), app.Status);
         Assert.Equal(2, app.Get<TabControl>("_tabs").TabPages.Count);
@@ -183,7 +183,7 @@ public class JobTests
     });
 
     [Fact]
-    public void ActOnSelection_ExplorerAndCommandPromptReachTheirStandIns() => Ui.Run(() =>
+    public void ActOnSelection_ExplorerAndCommandPromptReachTheirStandInsAndThePathIsCopied() => Ui.Run(() =>
     {
         string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
         string log = Path.Combine(Folders.Make(), "stub.log");
@@ -197,6 +197,10 @@ public class JobTests
 
         app.Call("OpenExplorer", [null]);
         app.Call("OpenCmd");
+        app.Call("LvFolders_KeyDown", null, new KeyEventArgs(Keys.Control | Keys.C));
+
+        Assert.Equal($"{root}/video/x.mp4", Clipboard.GetText());
+        Assert.Equal(Loc.F("status_copied_one", $"{root}/video/x.mp4"), app.Status);
 
         string[] expected = [$"Explorer: select {root}/video/x.mp4", $"Command prompt: {root}/video"];
         for (int i = 0; i < 200 && !(File.Exists(log) && File.ReadAllLines(log).Length == 2); i++) Thread.Sleep(25);

@@ -43,6 +43,9 @@ internal sealed class App : IDisposable
 
     public List<string> Rows(string items) => Get<List<ScanNode>>(items).Select(n => n.Name).ToList();
 
+    public RadioButton Category(string key) =>
+        Get<FlowLayoutPanel>("_catPanel").Controls.OfType<RadioButton>().Single(r => (string)r.Tag == key);
+
     public string Status => Get<ToolStripStatusLabel>("_lblStatus").Text;
 
     public void Select(ListView list, int index)

@@ -136,7 +136,7 @@ public class JobTests
         string root = Folders.Sample();
         app.Scan(root);
         app.Get<TabControl>("_tabs").SelectedIndex = 1;
-        RadioButton videos = app.Get<FlowLayoutPanel>("_catPanel").Controls.OfType<RadioButton>().Single(r => (string)r.Tag == "video");
+        RadioButton videos = app.Category("video");
         Assert.Equal("Videos", videos.Text);
 
         videos.Checked = true;
@@ -231,7 +231,7 @@ public class JobTests
         using (App first = new())
         {
             first.Scan(root);
-            first.Get<FlowLayoutPanel>("_catPanel").Controls.OfType<RadioButton>().Single(r => (string)r.Tag == "video").Checked = true;
+            first.Category("video").Checked = true;
             App.Answer(() => first.Call("ShowSettingsDialog"), dialog =>
             {
                 dialog.Controls.OfType<ComboBox>().Single().SelectedIndex = 3;

@@ -134,9 +134,12 @@ public class RuleTests
         Click(pie, 5, 5);
 
         Assert.Equal([big, small], opened);
-        IList slices = (IList)typeof(PieChart).GetField("_slices", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(pie)!;
+        IList slices = Slices(pie);
         Assert.Equal(3, slices.Count);
     });
+
+    private static IList Slices(PieChart pie) =>
+        (IList)typeof(PieChart).GetField("_slices", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(pie)!;
 
     private static void Click(PieChart pie, int x, int y) =>
         typeof(PieChart).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!
@@ -148,7 +151,7 @@ public class RuleTests
         using App app = new();
         app.Scan(Folders.Make(Enumerable.Range(1, 14).Select(i => ($"f{i:00}", i * 100)).ToArray()));
 
-        IList slices = (IList)typeof(PieChart).GetField("_slices", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(app.Get<PieChart>("_pie"))!;
+        IList slices = Slices(app.Get<PieChart>("_pie"));
         Assert.Equal(13, slices.Count);
         Assert.Equal(new PieChart.Slice("Others", 300, PieChart.Palette[12], null), slices[12]);
         Assert.Equal("f14", ((PieChart.Slice)slices[0]!).Label);

@@ -239,20 +239,20 @@ public class JobTests
                 dialog.AcceptButton.PerformClick();
             });
 
-                Assert.Equal("Анализ", first.Get<ToolStripDropDownButton>("_btnAnalyze").Text);
-                Assert.Equal("Видео", first.Get<FlowLayoutPanel>("_catPanel").Controls[1].Text);
-                Assert.Equal("Файлы и папки", first.Get<TabPage>("_tabFolders").Text);
-                Assert.StartsWith("Видео — 2 файлов", first.Get<Label>("_lblFilesHeader").Text);
-                first.Form.Show();
-                first.Form.Close();
-            }
+            Assert.Equal("Анализ", first.Get<ToolStripDropDownButton>("_btnAnalyze").Text);
+            Assert.Equal("Видео", first.Get<FlowLayoutPanel>("_catPanel").Controls[1].Text);
+            Assert.Equal("Файлы и папки", first.Get<TabPage>("_tabFolders").Text);
+            Assert.StartsWith("Видео — 2 файлов", first.Get<Label>("_lblFilesHeader").Text);
+            first.Form.Show();
+            first.Form.Close();
+        }
 
-            using App second = new(freshSettings: false);
-            Assert.Equal("ru", Loc.Current);
-            SettingsData saved = SettingsStore.Load();
-            Assert.False(saved.AutoUpdate);
-            Assert.Equal([root], saved.Recent);
-            Assert.Equal(second.Form.Size, new Size(saved.W, saved.H));
+        using App second = new(freshSettings: false);
+        Assert.Equal("ru", Loc.Current);
+        SettingsData saved = SettingsStore.Load();
+        Assert.False(saved.AutoUpdate);
+        Assert.Equal([root], saved.Recent);
+        Assert.Equal(second.Form.Size, new Size(saved.W, saved.H));
     });
 
     [Fact]

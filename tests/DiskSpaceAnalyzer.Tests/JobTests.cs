@@ -166,13 +166,10 @@ public class JobTests
         ScanNode music = app.Current.Children!.Single(c => c.Name == "music");
         ScanNode nested = music.Children!.Single(c => c.Name == "rock").Children![0];
 
-        // What DeleteSelected does once its confirmation is answered Yes.
-        List<ScanNode> targets = (List<ScanNode>)app.Call("TopMostNodes", new List<ScanNode> { nested, music })!;
-        Assert.Equal([music], targets);
-        Directory.Delete(music.FullPath, true);
-        app.Call("RemoveFromModel", music);
-        app.Call("RefreshAfterDelete");
+        App.Answer(() => app.Call("DeleteSelected", new List<ScanNode> { nested, music }), dialog => dialog.DialogResult = DialogResult.Yes);
 
+        Assert.False(Directory.Exists(music.FullPath));
+        Assert.Equal(Loc.F("status_deleted_recycle", 1), app.Status);
         Assert.Equal(14502, app.Current.Size);
         Assert.Equal(4, app.Current.FileCount);
         Assert.Equal(2, app.Current.FolderCount);

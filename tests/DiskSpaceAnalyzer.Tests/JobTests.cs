@@ -240,7 +240,6 @@ public class JobTests
             Assert.Equal("Видео", first.Get<FlowLayoutPanel>("_catPanel").Controls[1].Text);
             Assert.Equal("Файлы и папки", first.Get<TabPage>("_tabFolders").Text);
             Assert.StartsWith("Видео — 2 файлов", first.Get<Label>("_lblFilesHeader").Text);
-            first.Form.Show();
             first.Form.Close();
         }
 

@@ -88,6 +88,13 @@ public sealed partial class MainForm
             bar.Value = p;
             lbl.Text = Loc.F("upd_downloading", p);
         });
+        // Closing the dialog while the download runs cancels it; the dialog closes once it has ended.
+        dlg.FormClosing += (_, e) =>
+        {
+            if (temp != null || error != null) return;
+            cts.Cancel();
+            e.Cancel = true;
+        };
         dlg.Shown += async (_, _) =>
         {
             try { temp = await UpdateService.DownloadAsync(rel, progress, cts.Token); }

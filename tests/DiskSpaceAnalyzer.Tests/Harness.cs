@@ -64,17 +64,18 @@ internal sealed class App : IDisposable
         task.GetAwaiter().GetResult();
     }
 
-    /// <summary>Runs <paramref name="open"/> and answers the modal dialog that it shows; returns the dialog's text.</summary>
+    /// <summary>Runs <paramref name="open"/> and answers each modal dialog that it shows; returns the dialogs' text.</summary>
     public static string Answer(Action open, Action<Form> answer)
     {
         string text = "";
+        Form? answered = null;
         System.Windows.Forms.Timer timer = new() { Interval = 50 };
         timer.Tick += (_, _) =>
         {
             Form? dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
-            if (dialog == null) return;
-            timer.Stop();
-            text = TextOf(dialog);
+            if (dialog == null || dialog == answered) return;
+            answered = dialog;
+            text += TextOf(dialog);
             answer(dialog);
         };
         timer.Start();

@@ -53,6 +53,25 @@ public class UpdateTests
     });
 
     [Fact]
+    public void DownloadDialog_ClosingItCancelsTheDownloadAndShowsNoFailure() => Ui.Run(() =>
+    {
+        using (FileStream release = File.Create(Path.Combine(Site, "DiskSpaceAnalyzer-9.9.9.exe"))) release.SetLength(1L << 30);
+        using App app = new();
+        Task<string?>? download = null;
+
+        string shown = App.Answer(() => download = (Task<string?>)app.Call("DownloadWithProgressAsync", new ReleaseInfo("9.9.9", ReleaseUrl, "00", 1L << 30))!, dialog =>
+        {
+            ProgressBar? bar = dialog.Controls.OfType<ProgressBar>().SingleOrDefault();
+            while (bar?.Value == 0 && dialog.Visible) { Application.DoEvents(); Thread.Sleep(5); }
+            dialog.Close();
+        });
+
+        Assert.True(download!.IsCompleted);
+        Assert.Null(download.Result);
+        Assert.DoesNotContain(Loc.F("upd_check_fail", ""), shown);
+    });
+
+    [Fact]
     public void FetchRelease_ManifestThatIsNotValidFails() => Ui.Run(() =>
     {
         Publish("{\"Payload\":\"e30=\"}");

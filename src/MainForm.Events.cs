@@ -377,6 +377,9 @@ public sealed partial class MainForm
         dlg.Controls.Add(panel);
         dlg.AcceptButton = close;
         dlg.ShowDialog(this);
+        // The logo bitmap and the title font are this dialog's own, and disposing it does not free them.
+        logo.Image?.Dispose();
+        name.Font.Dispose();
     }
 
     private void ShowInstructionsDialog()
@@ -409,5 +412,6 @@ public sealed partial class MainForm
         dlg.AcceptButton = close;
         dlg.Shown += (_, _) => { box.SelectionStart = 0; box.SelectionLength = 0; };
         dlg.ShowDialog(this);
+        box.Font.Dispose();
     }
 }

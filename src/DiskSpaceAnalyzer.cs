@@ -229,11 +229,10 @@ public sealed class PieChart : Control
         // coordinates; adding 360 below -90 maps it onto -90..270, the same range the arcs cover
         // starting at -90. Example: straight left, 180, stays; up-left, -135, becomes 225.
         if (ang < -90) ang += 360;
-        float sweep0 = (float)ang;
-        foreach (var (start, sw, s) in _arcs)
+        float angle = (float)ang;
+        foreach (var (start, sweep, s) in _arcs)
         {
-            float a = start, delta = sw;
-            if (sweep0 >= a && sweep0 < a + delta) return s;
+            if (angle >= start && angle < start + sweep) return s;
         }
         // Float rounding can leave the summed sweeps just short of 270, so a point in that sliver
         // falls through the loop and goes to the last slice.

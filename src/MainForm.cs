@@ -521,10 +521,10 @@ public sealed partial class MainForm : Form
         {
             string sys = Environment.SystemDirectory;
             Icon? driveIcon = NativeMethods.GetShellIcon(sys, true, false);
-            Icon? folderB = NativeMethods.GetShellIcon(sys, true, true);
+            Icon? folderIcon = NativeMethods.GetShellIcon(sys, true, true);
             Icon? fileIcon = NativeMethods.GetShellIcon(Path.Combine(sys, "shell32.dll"), false, true);
             if (driveIcon != null) _treeIcons.Images.Add("drive", driveIcon);
-            if (folderB != null) { _treeIcons.Images.Add("folder", folderB); _listIcons.Images.Add("folder", folderB); }
+            if (folderIcon != null) { _treeIcons.Images.Add("folder", folderIcon); _listIcons.Images.Add("folder", folderIcon); }
             if (fileIcon != null) _listIcons.Images.Add("file", fileIcon);
         }
         catch { }

@@ -307,7 +307,7 @@ public sealed partial class MainForm
         string[] codes = { "system", "hy", "en", "ru" };
         string[] names = { Loc.T("dlg_lang_system"), Loc.T("dlg_lang_hy"), Loc.T("dlg_lang_en"), Loc.T("dlg_lang_ru") };
 
-        Label l1 = new() { Dock = DockStyle.Top, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 6, 12, 0), Text = Loc.T("dlg_language") };
+        Label languageLabel = new() { Dock = DockStyle.Top, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 6, 12, 0), Text = Loc.T("dlg_language") };
         ComboBox combo = new() { Dock = DockStyle.Top, DropDownStyle = ComboBoxStyle.DropDownList, Margin = new Padding(12, 4, 12, 4) };
         foreach (string n in names) combo.Items.Add(n);
         combo.SelectedIndex = Math.Max(0, Array.IndexOf(codes, _settings.Language));
@@ -321,7 +321,7 @@ public sealed partial class MainForm
         panel.Controls.Add(cancel);
         dlg.Controls.Add(autoUpdate);
         dlg.Controls.Add(combo);
-        dlg.Controls.Add(l1);
+        dlg.Controls.Add(languageLabel);
         dlg.Controls.Add(panel);
         dlg.AcceptButton = ok;
         dlg.CancelButton = cancel;

@@ -56,12 +56,18 @@ internal sealed class App : IDisposable
 
     public static void Wait(Task task)
     {
-        while (!task.IsCompleted)
+        Wait(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
+    }
+
+    /// <summary>Runs the form's messages until <paramref name="done"/> holds.</summary>
+    public static void Wait(Func<bool> done)
+    {
+        while (!done())
         {
             Application.DoEvents();
             Thread.Sleep(5);
         }
-        task.GetAwaiter().GetResult();
     }
 
     /// <summary>Runs <paramref name="open"/> and answers each modal dialog that it shows; returns the dialogs' text.</summary>

@@ -46,7 +46,7 @@ public class JobTests
         File.WriteAllBytes(Path.Combine(root, "music", "rock", "new.mp3"), new byte[100]);
 
         app.Key(Keys.F5);
-        while (app.Get<bool>("_scanning")) Application.DoEvents();
+        App.Wait(() => !app.Get<bool>("_scanning"));
 
         Assert.NotSame(rock, app.Current);
         Assert.Equal(Path.Combine(root, "music", "rock"), app.Current.FullPath);

@@ -62,7 +62,7 @@ public class UpdateTests
         string shown = App.Answer(() => download = (Task<string?>)app.Call("DownloadWithProgressAsync", new ReleaseInfo("9.9.9", ReleaseUrl, "00", 1L << 30))!, dialog =>
         {
             ProgressBar? bar = dialog.Controls.OfType<ProgressBar>().SingleOrDefault();
-            while (bar?.Value == 0 && dialog.Visible) { Application.DoEvents(); Thread.Sleep(5); }
+            App.Wait(() => bar?.Value != 0 || !dialog.Visible);
             dialog.Close();
         });
 
